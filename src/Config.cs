@@ -80,5 +80,10 @@ namespace Gridhive
         }
 
         private static string _printVersionAndBuildCommitHack = _printVersionAndBuildCommit();
+
+        internal static class URL
+        {
+            internal const string Url = "https://welretro.io/license";
+        }
     }
 }

@@ -66,6 +66,11 @@ namespace Gridhive
                 return;
             }
 
+            SolveLicensed(DA);
+        }
+
+        internal void SolveLicensed(IGH_DataAccess DA)
+        {
             Plane basePlane = new Plane();
             if (!DA.GetData(IN_PARAM_BASE_PLANE, ref basePlane))
             {

@@ -104,6 +104,11 @@ namespace Gridhive
                 return;
             }
 
+            SolveLicensed(DA);
+        }
+
+        internal void SolveLicensed(IGH_DataAccess DA)
+        {
             var basePlane = default(Plane);
             if (!DA.GetData(IN_PARAM_BASE_PLANE, ref basePlane))
             {

@@ -149,6 +149,11 @@ namespace Gridhive
                 return;
             }
 
+            SolveLicensed(DA);
+        }
+
+        internal unsafe void SolveLicensed(IGH_DataAccess DA)
+        {
             // Grid
             GH_GridhiveGrid grid = new GH_GridhiveGrid();
             DA.GetData(IN_PARAM_GRID, ref grid);
@@ -293,7 +298,7 @@ namespace Gridhive
 
                 GridhiveScoringCriterion[] scoringCriteria = MakeScoringCriteria(resultScoring);
 
-                byte[] apartmentMixGoal = new byte[apartmentMixTypeNames.Count];
+                byte[] apartmentMixGoal = new byte[typeMap.Count];
                 for (int i = 0; i < apartmentMixTypeNames.Count; i++)
                 {
                     string apartmentMixTypeName = apartmentMixTypeNames[i];
