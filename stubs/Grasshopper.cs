@@ -166,24 +166,32 @@ namespace Grasshopper.Kernel
         public IGH_DataTree VolatileTree { get; set; }
         public override Guid ComponentGuid => GetType().GUID;
 
-        protected BoundingBox Preview_ComputeClippingBox()
+        protected BoundingBox Preview_ComputeClippingBox() => Preview.ClippingBox(VolatileData);
+        protected void Preview_DrawWires(IGH_PreviewArgs args) => Preview.DrawWires(VolatileData, args);
+        protected void Preview_DrawMeshes(IGH_PreviewArgs args) => Preview.DrawMeshes(VolatileData, args);
+    }
+
+    // Previews the IGH_PreviewData among a parameter's or a component's data.
+    internal static class Preview
+    {
+        public static BoundingBox ClippingBox(IEnumerable<object> data)
         {
             var box = BoundingBox.Empty;
-            foreach (var data in VolatileData.OfType<IGH_PreviewData>())
-                box.Union(data.ClippingBox);
+            foreach (var item in data.OfType<IGH_PreviewData>())
+                box.Union(item.ClippingBox);
             return box;
         }
 
-        protected void Preview_DrawWires(IGH_PreviewArgs args)
+        public static void DrawWires(IEnumerable<object> data, IGH_PreviewArgs args)
         {
-            foreach (var data in VolatileData.OfType<IGH_PreviewData>())
-                data.DrawViewportWires(new GH_PreviewWireArgs(args.Display, args.WireColour, 1));
+            foreach (var item in data.OfType<IGH_PreviewData>())
+                item.DrawViewportWires(new GH_PreviewWireArgs(args.Display, args.WireColour, 1));
         }
 
-        protected void Preview_DrawMeshes(IGH_PreviewArgs args)
+        public static void DrawMeshes(IEnumerable<object> data, IGH_PreviewArgs args)
         {
-            foreach (var data in VolatileData.OfType<IGH_PreviewData>())
-                data.DrawViewportMeshes(new GH_PreviewMeshArgs(args.Display, args.ShadeMaterial));
+            foreach (var item in data.OfType<IGH_PreviewData>())
+                item.DrawViewportMeshes(new GH_PreviewMeshArgs(args.Display, args.ShadeMaterial));
         }
     }
 
@@ -276,8 +284,8 @@ namespace Grasshopper.Kernel
 
         public virtual void CollectData() { }
 
-        // Clears the outputs and messages, collects, and solves unless a required input holds nothing.
-        public void ComputeData()
+        // Clears the outputs and messages.
+        public void ClearData()
         {
             _messages.Clear();
             foreach (var output in Params.Output)
@@ -285,6 +293,12 @@ namespace Grasshopper.Kernel
                 output.VolatileData.Clear();
                 output.VolatileTree = null;
             }
+        }
+
+        // Clears, collects, and solves unless a required input holds nothing.
+        public void ComputeData()
+        {
+            ClearData();
             CollectData();
             var empty = Params.Input.Where(p => !p.Optional && p.VolatileData.Count == 0).ToList();
             foreach (var input in empty)
@@ -296,28 +310,10 @@ namespace Grasshopper.Kernel
         public bool Hidden { get; set; }
         public virtual bool IsPreviewCapable => true;
 
-        public virtual BoundingBox ClippingBox
-        {
-            get
-            {
-                var box = BoundingBox.Empty;
-                foreach (var data in Params.Output.SelectMany(p => p.VolatileData).OfType<IGH_PreviewData>())
-                    box.Union(data.ClippingBox);
-                return box;
-            }
-        }
-
-        public virtual void DrawViewportWires(IGH_PreviewArgs args)
-        {
-            foreach (var data in Params.Output.SelectMany(p => p.VolatileData).OfType<IGH_PreviewData>())
-                data.DrawViewportWires(new GH_PreviewWireArgs(args.Display, args.WireColour, 1));
-        }
-
-        public virtual void DrawViewportMeshes(IGH_PreviewArgs args)
-        {
-            foreach (var data in Params.Output.SelectMany(p => p.VolatileData).OfType<IGH_PreviewData>())
-                data.DrawViewportMeshes(new GH_PreviewMeshArgs(args.Display, args.ShadeMaterial));
-        }
+        private IEnumerable<object> OutputData => Params.Output.SelectMany(p => p.VolatileData);
+        public virtual BoundingBox ClippingBox => Preview.ClippingBox(OutputData);
+        public virtual void DrawViewportWires(IGH_PreviewArgs args) => Preview.DrawWires(OutputData, args);
+        public virtual void DrawViewportMeshes(IGH_PreviewArgs args) => Preview.DrawMeshes(OutputData, args);
 
         public class GH_InputParamManager
         {

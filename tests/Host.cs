@@ -18,11 +18,7 @@ internal static class Host
     // As GH_Component.ComputeData does, once the licence check has passed.
     public static void Run(GH_Component component)
     {
-        foreach (var output in component.Params.Output)
-        {
-            output.VolatileData.Clear();
-            output.VolatileTree = null;
-        }
+        component.ClearData();
         component.CollectData();
         var access = new GH_StructureIterator(component);
         switch (component)
