@@ -152,9 +152,22 @@ namespace Gridhive
                 }
             }
 
+            // lone[c][a]: apartment a fits at connector c and no placement at a later connector covers any of its cells
+            var lone = new bool[n][];
+            var later = new bool[w * h];
+            for (int c = n - 1; c >= 0; c--)
+            {
+                lone[c] = new bool[na];
+                for (int a = 0; a < na; a++)
+                    if (place[c][a] != null) lone[c][a] = !Array.Exists(place[c][a], i => later[i]);
+                for (int a = 0; a < na; a++)
+                    if (place[c][a] != null) foreach (int i in place[c][a]) later[i] = true;
+            }
+
             var s = new Search
             {
                 place = place,
+                lone = lone,
                 na = na,
                 covered = new bool[w * h],
                 assignments = new ushort[n],
@@ -181,6 +194,7 @@ namespace Gridhive
         sealed class Search
         {
             public int[][][] place;
+            public bool[][] lone;
             public int na, apartment_cells, area;
             public bool[] covered;
             public ushort[] assignments;
@@ -191,6 +205,8 @@ namespace Gridhive
             public long limit, seq;
             public bool done;
             public List<Result> kept = new List<Result>();
+            Result worst;
+            long[] scores;
 
             bool free(int[] cells)
             {
@@ -219,6 +235,9 @@ namespace Gridhive
                     set(p, false);
                     if (done) return;
                 }
+                // leave c empty only while each apartment that fits there now could still be blocked later
+                for (int a = 0; a < na; a++)
+                    if (lone[c][a] && free(place[c][a])) return;
                 assignments[c] = NONE;
                 dfs(c + 1);
             }
@@ -231,22 +250,36 @@ namespace Gridhive
                         for (int a = 0; a < na; a++)
                             if (place[c][a] != null && free(place[c][a])) return;
 
-                var r = new Result { assignments = (ushort[])assignments.Clone(), seq = seq++ };
-                kept.Add(r);
                 if (criteria.Length == 0)
                 {
+                    kept.Add(new Result { assignments = (ushort[])assignments.Clone(), seq = seq++ });
                     if (kept.Count >= max) done = true;
                     return;
                 }
-                r.scores = new long[criteria.Length];
+                if (scores == null) scores = new long[criteria.Length];
                 for (int k = 0; k < criteria.Length; k++)
                     switch (criteria[k])
                     {
-                        case GridhiveScoringCriterion.LiveableArea: r.scores[k] = -area; break;
-                        case GridhiveScoringCriterion.BubbleArea: r.scores[k] = apartment_cells - area; break;
-                        case GridhiveScoringCriterion.ApartmentMix: r.scores[k] = mix(); break;
+                        case GridhiveScoringCriterion.LiveableArea: scores[k] = -area; break;
+                        case GridhiveScoringCriterion.BubbleArea: scores[k] = apartment_cells - area; break;
+                        case GridhiveScoringCriterion.ApartmentMix: scores[k] = mix(); break;
                     }
-                if (kept.Count > limit) trim();
+                // once max results are kept, one that scores no better than the worst kept is not stored
+                if (worst != null && compare(scores, worst.scores) >= 0) return;
+                kept.Add(new Result { assignments = (ushort[])assignments.Clone(), scores = scores, seq = seq++ });
+                scores = null;
+                if (kept.Count > limit || kept.Count == max && worst == null)
+                {
+                    trim();
+                    worst = kept[(int)max - 1];
+                }
+            }
+
+            static int compare(long[] p, long[] q)
+            {
+                for (int k = 0; k < p.Length; k++)
+                    if (p[k] != q[k]) return p[k].CompareTo(q[k]);
+                return 0;
             }
 
             long mix()
@@ -275,9 +308,8 @@ namespace Gridhive
                 if (criteria.Length == 0) return;
                 kept.Sort((p, q) =>
                 {
-                    for (int k = 0; k < criteria.Length; k++)
-                        if (p.scores[k] != q.scores[k]) return p.scores[k].CompareTo(q.scores[k]);
-                    return p.seq.CompareTo(q.seq);
+                    int d = compare(p.scores, q.scores);
+                    return d != 0 ? d : p.seq.CompareTo(q.seq);
                 });
                 if (kept.Count > max) kept.RemoveRange((int)max, kept.Count - (int)max);
             }
