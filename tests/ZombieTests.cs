@@ -12,10 +12,12 @@ using static Host;
 
 public class ZombieTests
 {
-    // Make Grid's grid and Make Apartment's apartments: "A" (1x2, with its three rotations) and "B" (1x1).
-    private static GH_GridhiveZombie Zombie()
+    // Make Grid's grid, with other door points if given, and Make Apartment's apartments: "A" (1x2, with its three rotations) and "B" (1x1).
+    private static GH_GridhiveZombie Zombie(params object[] doors)
     {
         var grid = MakeGrid();
+        if (doors.Length > 0)
+            Set(grid, 6, doors);
         Run(grid);
         var zombie = new GH_GridhiveZombie();
         Set(zombie, 0, Output(grid)[0]);
@@ -59,6 +61,23 @@ public class ZombieTests
         Assert.Empty(zombie.RuntimeMessages(GH_RuntimeMessageLevel.Error));
         Assert.Equal(2, Output(zombie).Single());
         Assert.Equal(1.4, Math.Round(Placed(zombie, 0, 0).Max.Y, 9));
+    }
+
+    public static IEnumerable<object[]> Doors() => new[]
+    {
+        new object[] { 1, new object[] { new Point3d(2, 0.5, 0) } },                        // on the core's edge: no connector, one empty result
+        new object[] { 2, new object[] { new Point3d(2, 0.3, 0), new Point3d(2, 0.4, 0) } }, // twice on the core's +y side: one connector
+    };
+
+    [Theory]
+    [MemberData(nameof(Doors))]
+    public void ZombieSolvesGridsWithNoOrRepeatedDoors(int resultCount, object[] doors)
+    {
+        var zombie = Zombie(doors);
+        Run(zombie);
+
+        Assert.Empty(zombie.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+        Assert.Equal(resultCount, Output(zombie).Single());
     }
 
     public static IEnumerable<object[]> ErrorPaths() => new[]

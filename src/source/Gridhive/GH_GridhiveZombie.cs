@@ -454,7 +454,7 @@ namespace Gridhive
                                 nuint resultsLen = GridhiveBindings.gridhive_results_len(resultsHandle);
 
                                 GridhiveConnector[] connectors = new GridhiveConnector[connectorsLen];
-                                fixed (GridhiveConnector* connectorsArray = &connectors[0])
+                                fixed (GridhiveConnector* connectorsArray = connectors)
                                 {
                                     GridhiveBindings.gridhive_connectors(resultsHandle, connectorsArray);
                                 }
@@ -471,6 +471,7 @@ namespace Gridhive
                                            pivot.Connector.direction.y == connector.direction.y)
                                         {
                                             _cachedConnectorMap.Add(i, pivot.Plane);
+                                            break;
                                         }
                                     }
                                 }
@@ -478,7 +479,7 @@ namespace Gridhive
                                 for (nuint resultIndex = 0; resultIndex < resultsLen; resultIndex++)
                                 {
                                     ushort[] assignments = new ushort[_cachedConnectorMap.Count];
-                                    fixed (ushort* assignmentsArray = &assignments[0])
+                                    fixed (ushort* assignmentsArray = assignments)
                                     {
                                         GridhiveBindings.gridhive_results_connector_assignments_at(resultsHandle, assignmentsArray, resultIndex);
                                     }
