@@ -1,19 +1,9 @@
 using Grasshopper;
-using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Data;
-using Grasshopper.Kernel.Geometry;
-using Grasshopper.Kernel.Parameters;
-using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
-using Grasshopper.Kernel.Types.Transforms;
 using Rhino;
-using Rhino.Display;
-using Rhino.DocObjects;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
-using Rhino.Collections;
 using Rhino.UI;
 using System;
 using System.Collections.Generic;
@@ -21,7 +11,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using GH_IO.Serialization;
 using RhinoLicenseLibrary;
 
 

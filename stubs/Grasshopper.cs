@@ -457,11 +457,6 @@ namespace Grasshopper.Kernel.Types
     }
 }
 
-namespace Grasshopper.Kernel.Geometry { internal static class Namespace { } }
-namespace Grasshopper.Kernel.Special { internal static class Namespace { } }
-namespace Grasshopper.Kernel.Types.Transforms { internal static class Namespace { } }
-namespace GH_IO.Serialization { internal static class Namespace { } }
-
 namespace RhinoLicenseLibrary
 {
     // Stand-in for the licence library. It stands for a licence server, so it always refuses:

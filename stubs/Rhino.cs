@@ -44,7 +44,3 @@ namespace Rhino.Display
         public Color Diffuse { get; set; }
     }
 }
-
-namespace Rhino.DocObjects { internal static class Namespace { } }
-namespace Rhino.FileIO { internal static class Namespace { } }
-namespace Rhino.Collections { internal static class Namespace { } }
