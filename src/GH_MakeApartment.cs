@@ -20,9 +20,9 @@ namespace Gridhive
     {
 		const int IN_PARAM_APARTMENT_TYPE = 0;
 		const int IN_PARAM_BASE_PLANE = 1;
-            const int IN_PARAM_X_SIZE = 2;
-            const int IN_PARAM_Y_SIZE = 3;
-            const int IN_PARAM_DIAGONAL = 4;
+		const int IN_PARAM_X_SIZE = 2;
+		const int IN_PARAM_Y_SIZE = 3;
+		const int IN_PARAM_DIAGONAL = 4;
 		const int IN_PARAM_APARTMENT_CURVES = 5;
 		const int IN_PARAM_DOOR_POINT = 6;
         const int IN_PARAM_ROTATE = 7;
@@ -152,7 +152,7 @@ namespace Gridhive
             {
                 for (var jCell = 0; jCell < xSizeInput; ++jCell)
                 {
-                    // create rectangle based on its row (jCell) and column (iCell)
+                    // create rectangle based on its column (jCell) and row (iCell)
                     var rectPt = new Point3d((jCell - 0.5) * diagonal.X, (iCell - 0.5) * diagonal.Y, 0);
                     var rectPlane = Plane.WorldXY;
 
@@ -160,8 +160,8 @@ namespace Gridhive
                     rectPlane.Origin = rectPt;
                     rectPlane.Transform(Transform.PlaneToPlane(Plane.WorldXY, basePlane));
 
-                    var row = new Rectangle3d(rectPlane, diagonal.X, diagonal.Y);
-                    cellRectanglesBasedLocation.Add(row);
+                    var cellRectangle = new Rectangle3d(rectPlane, diagonal.X, diagonal.Y);
+                    cellRectanglesBasedLocation.Add(cellRectangle);
                 }
             }
             _previewRectangles.AddRange(cellRectanglesBasedLocation);
@@ -171,7 +171,7 @@ namespace Gridhive
             var apartmentCurvesInput = new List<Curve>();
 
             var doorPointInput = new Point3d();
-            var hasDoorPoint = false;
+            var rotate = false;
             
             var geomInput = new List<IGH_GeometricGoo>();
 
@@ -215,15 +215,15 @@ namespace Gridhive
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Some Associated geometry is null");
                 return;
             }
-            if (!DA.GetData(IN_PARAM_ROTATE, ref hasDoorPoint))
+            if (!DA.GetData(IN_PARAM_ROTATE, ref rotate))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Rotation not defined.");
                 return;
             }
 
-  var cellFlags = new List<byte>(cellCount);
+            var cellFlags = new List<byte>(cellCount);
 
-            var cellWithAptIndicesTemp = new List<int>(cellCount);
+            var cellWithAptIndices = new List<int>(cellCount);
             var doorCoordsOnBasePlane = default(Plane);
             var aptConnectorDirection = new IVec2();
 
@@ -252,19 +252,19 @@ namespace Gridhive
                     // Check if any apartment curve occupies the cell.
                     foreach (var aptCurve in apartmentCurvesInput)
                     {
-                        var uncheckedApartmentCurve = aptCurve.DuplicateCurve() as Curve;
+                        var worldApartmentCurve = aptCurve.DuplicateCurve();
                         // transform to world coordinate so bounding box matches location
-                        uncheckedApartmentCurve.Transform(Transform.PlaneToPlane(basePlane, Plane.WorldXY));
-                        var uncheckedApartmentBbox = uncheckedApartmentCurve.GetBoundingBox(false);
+                        worldApartmentCurve.Transform(Transform.PlaneToPlane(basePlane, Plane.WorldXY));
+                        var worldApartmentBbox = worldApartmentCurve.GetBoundingBox(false);
                         // Transform back to base plane
-                        var cleanApartmentBoundingBox = new Box(uncheckedApartmentBbox);
-                        cleanApartmentBoundingBox.Transform(Transform.PlaneToPlane(Plane.WorldXY, basePlane));
+                        var apartmentBoundingBox = new Box(worldApartmentBbox);
+                        apartmentBoundingBox.Transform(Transform.PlaneToPlane(Plane.WorldXY, basePlane));
 
                         // we only care about the 4 points
-                        if (cleanApartmentBoundingBox.GetCorners().Take(4).All(c => cellRect.Contains(c) == PointContainment.Inside))
+                        if (apartmentBoundingBox.GetCorners().Take(4).All(c => cellRect.Contains(c) == PointContainment.Inside))
                         {
                             flags |= GridhiveBindings.gridhive_cell_flags__apartment();
-                            cellWithAptIndicesTemp.Add(cellFlags.Count);
+                            cellWithAptIndices.Add(cellFlags.Count);
                             break;
                         }
 
@@ -273,14 +273,14 @@ namespace Gridhive
                         aptCurve.Contains(cellCorner, basePlane, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance) == PointContainment.Inside))
                         {
                             flags |= GridhiveBindings.gridhive_cell_flags__apartment();
-                            cellWithAptIndicesTemp.Add(cellFlags.Count);
+                            cellWithAptIndices.Add(cellFlags.Count);
                             break;
                         }
 
                         if (Intersection.CurveCurve(cellNurbs, aptCurve, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance).Count > 0)
                         {
                             flags |= GridhiveBindings.gridhive_cell_flags__apartment();
-                            cellWithAptIndicesTemp.Add(cellFlags.Count);
+                            cellWithAptIndices.Add(cellFlags.Count);
                             break;
                         }
                     }
@@ -348,7 +348,7 @@ namespace Gridhive
 
             // Create mesh of the cells occupied by the apartment.
             var cellWithAptMesh = new Mesh();
-            foreach (var cell in cellWithAptIndicesTemp)
+            foreach (var cell in cellWithAptIndices)
             {
                 var rect = cellRectanglesBasedLocation[cell];
                 var mesh = Mesh.CreateFromPlane(rect.Plane, rect.X, rect.Y, 1, 1);
@@ -360,16 +360,16 @@ namespace Gridhive
             var r = 128 + (typeHashBytes[0] / 2);
             var g = 128 + (typeHashBytes[1] / 2);
             var b = 128 + (typeHashBytes[2] / 2);
-            var diagonalColor = Color.FromArgb(r, g, b);
+            var apartmentColor = Color.FromArgb(r, g, b);
 
             var aptOut = new GH_GridhiveApartment(aptType, (UInt16) xSizeInput, (UInt16) ySizeInput,
-                cellFlags.ToArray(), doorCoordsOnBasePlane, aptConnectorDirection, geomInput, doorCoordsOnBasePlane, cellWithAptMesh, diagonalColor);
+                cellFlags.ToArray(), doorCoordsOnBasePlane, aptConnectorDirection, geomInput, doorCoordsOnBasePlane, cellWithAptMesh, apartmentColor);
             var outList = new List<GH_GridhiveApartment>
             {
                 aptOut
             };
 
-            if (hasDoorPoint)
+            if (rotate)
             {
                 // Calculate rotated apartments on top of current ones.
                 // This is done by shifting the base plane and rotating the apartment.
@@ -431,10 +431,9 @@ namespace Gridhive
                         //     678         852
                         //
                         // This is same as transposing the matrix and reversing
-                        // the entries of each row. Im this case each row becomes
+                        // the entries of each row. In this case each row becomes
                         // the column.
-                        var tempX = prevYSize - 1 - swappedCol; // after flipping
-                        var rotatedRow = tempX;
+                        var rotatedRow = prevYSize - 1 - swappedCol; // after flipping
                         var rotatedCol = swappedRow;
 
                         var rotationResult = rotatedCol * rotXSize + rotatedRow;
@@ -486,24 +485,24 @@ namespace Gridhive
                     {
                         for (var jCell = 0; jCell < rotXSize; ++jCell)
                         {
-                            // Create rectangle based on its row (jCell) and column (iCell) and
+                            // Create rectangle based on its column (jCell) and row (iCell) and
                             // locate it on base plane
                             var rectPt = new Point3d((jCell - 0.5) * rotatedDiag.X, (iCell - 0.5) * rotatedDiag.Y, 0);
                             var rectPlane = Plane.WorldXY;
                             rectPlane.Origin = rectPt;
                             rectPlane.Transform(Transform.PlaneToPlane(Plane.WorldXY, basePlane));
 
-                            var row = new Rectangle3d(rectPlane, rotatedDiag.X, rotatedDiag.Y);
-                            row.Transform(offsetMat);
+                            var cellRectangle = new Rectangle3d(rectPlane, rotatedDiag.X, rotatedDiag.Y);
+                            cellRectangle.Transform(offsetMat);
 
-                            _previewRectangles.Add(row);
+                            _previewRectangles.Add(cellRectangle);
 
                             // Create apartment mesh on cells with apartment
                             var cellIndex = jCell + iCell * rotXSize;
                             if ((rotatedFlags[cellIndex] & GridhiveBindings.gridhive_cell_flags__apartment()) != 0)
                             {
-                                var rotRect = Mesh.CreateFromPlane(row.Plane, row.X, row.Y, 1, 1);
-                                rotPlaneBasedMesh.Append(rotRect);
+                                var cellMesh = Mesh.CreateFromPlane(cellRectangle.Plane, cellRectangle.X, cellRectangle.Y, 1, 1);
+                                rotPlaneBasedMesh.Append(cellMesh);
                             }
                         }
                     }
@@ -514,7 +513,7 @@ namespace Gridhive
                     var rotAptOut =
                         new GH_GridhiveApartment(aptType, (UInt16) rotXSize, (UInt16) rotYSize, rotatedFlags,
                             doorCoordsOnBasePlane, nextDir, outList[outList.Count - 1].AssGeometry, newDoorCoords,
-                            rotPlaneBasedMesh, diagonalColor);
+                            rotPlaneBasedMesh, apartmentColor);
                     outList.Add(rotAptOut);
                 }
             }
