@@ -30,7 +30,7 @@ namespace Gridhive
         }
 
         public override GH_Exposure Exposure => GH_Exposure.primary;
-        protected override System.Drawing.Bitmap Icon => Properties.IconMkGrd;
+        protected override Bitmap Icon => Properties.IconMkGrd;
         public override Guid ComponentGuid => new Guid("2b43ecd4-457e-426a-a45f-572c4db155e0");
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
@@ -40,11 +40,11 @@ namespace Gridhive
             pManager.AddIntegerParameter("Y Size", "Y", "Y Size.", GH_ParamAccess.item, 10);
             pManager.AddVectorParameter("Diagonal", "D", "Diagonal.", GH_ParamAccess.item, new Vector3d(1, 1, 0));
             pManager.AddCurveParameter("Core Curves", "C", "Core Curves.", GH_ParamAccess.list);
-            pManager[4].Optional = true;
+            pManager[IN_PARAM_CORE_CURVES].Optional = true;
             pManager.AddCurveParameter("Apartment Curves", "A", "Apartment Curves.", GH_ParamAccess.list);
-            pManager[5].Optional = true;
+            pManager[IN_PARAM_APARTMENT_CURVES].Optional = true;
             pManager.AddPointParameter("Door Points", "D", "Door Points.", GH_ParamAccess.list);
-            pManager[6].Optional = true;
+            pManager[IN_PARAM_DOOR_POINTS].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
@@ -246,15 +246,15 @@ namespace Gridhive
                         {
                             Point3d origin = cellRect.Center;
                             Vector3d delta = pivot - origin;
-                            double x_global = Vector3d.Multiply(delta, basePlane.XAxis);
-                            double y_global = Vector3d.Multiply(delta, basePlane.YAxis);
+                            double xLocal = Vector3d.Multiply(delta, basePlane.XAxis);
+                            double yLocal = Vector3d.Multiply(delta, basePlane.YAxis);
 
                             Plane p = new Plane();
                             IVec2 pos;
                             IVec2 dir;
-                            if (Math.Abs(x_global) > Math.Abs(y_global))
+                            if (Math.Abs(xLocal) > Math.Abs(yLocal))
                             {
-                                if (x_global > 0)
+                                if (xLocal > 0)
                                 {
                                     flags |= GridhiveBindings.gridhive_cell_flags__attach_pos_x();
                                     p = new Plane(
@@ -283,7 +283,7 @@ namespace Gridhive
                             }
                             else
                             {
-                                if (y_global > 0)
+                                if (yLocal > 0)
                                 {
                                     flags |= GridhiveBindings.gridhive_cell_flags__attach_pos_y();
                                     p = new Plane(
