@@ -16,7 +16,7 @@ using System.Windows.Forms;
 namespace Gridhive
 {
     /// <summary>
-    /// A Gridhive component that sport "zombie" solver.
+    /// A Gridhive component that sports a "zombie" solver.
     /// No need to recompute when requesting a different result.
     /// </summary>
     public class GH_GridhiveZombie : GH_Component
@@ -183,7 +183,7 @@ namespace Gridhive
 
             if (apartmentMixTypeNames.Count != apartmentMixTypeCounts.Count)
             {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Apartment Mix Type Names and Counts are parallel lists. They should equal number of values");
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Apartment Mix Type Names and Counts are parallel lists. They should equal number of values");
                 return;
             }
 
@@ -304,14 +304,14 @@ namespace Gridhive
                     string apartmentMixTypeName = apartmentMixTypeNames[i];
                     int apartmentMixTypeCount = apartmentMixTypeCounts[i];
 
-                    uint typeCount = 0;
-                    if (!typeMap.TryGetValue(apartmentMixTypeName, out typeCount))
+                    uint typeIndex = 0;
+                    if (!typeMap.TryGetValue(apartmentMixTypeName, out typeIndex))
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Unknown apartment type in 'Apartment Mix Type Names': " + apartmentMixTypeName);
                         return;
                     }
 
-                    apartmentMixGoal[typeCount] = (byte)apartmentMixTypeCount;
+                    apartmentMixGoal[typeIndex] = (byte)apartmentMixTypeCount;
                 }
 
                 // Call Gridhive
@@ -399,15 +399,13 @@ namespace Gridhive
                         uint apartmentTypeMapped = 0;
                         typeMap.TryGetValue(apartments[i].Type, out apartmentTypeMapped);
 
-                        GridhiveApartment mappedApartment = new GridhiveApartment
+                        mappedApartments[i] = new GridhiveApartment
                         {
                             ty = apartmentTypeMapped,
                             grid_ptr = mappedApartmentPointers[i],
                             grid_width = apartments[i].SizeX,
                             grid_height = apartments[i].SizeY,
                         };
-
-                        mappedApartments[i] = mappedApartment;
                     }
 
                     fixed (GridhiveApartment* mappedApt = &mappedApartments[0])
@@ -462,9 +460,8 @@ namespace Gridhive
                                 for (int i = 0; i < connectors.Length; i++)
                                 {
                                     GridhiveConnector connector = connectors[i];
-                                    foreach (Pivot connPivot in grid.Pivots)
+                                    foreach (Pivot pivot in grid.Pivots)
                                     {
-                                        Pivot pivot = connPivot;
                                         if(pivot.Connector.position.x == connector.position.x &&
                                            pivot.Connector.position.y == connector.position.y &&
                                            pivot.Connector.direction.x == connector.direction.x &&
@@ -506,27 +503,26 @@ namespace Gridhive
             }
 
             DataTree<IGH_GeometricGoo> reconstructedApartmentsTree = new DataTree<IGH_GeometricGoo>();
-            foreach (nuint resultIndex in resultIndices.Select(v => (nuint)v))
+            foreach (int resultIndex in resultIndices)
             {
-                int resultIndexInt = (int)resultIndex;
-                if (resultIndexInt < 0 || resultIndexInt >= _cachedResultConnectorAssignments.Count)
+                if (resultIndex < 0 || resultIndex >= _cachedResultConnectorAssignments.Count)
                 {
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Result index {resultIndexInt} is out of range.");
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Result index {resultIndex} is out of range.");
                     continue;
                 }
 
-                GH_Path generalResultPath = new GH_Path(resultIndexInt);
+                GH_Path generalResultPath = new GH_Path(resultIndex);
                 for (int i = 0; i < _cachedConnectorMap.Count; i++)
                 {
                     GH_Path reconstructedResultPath = generalResultPath.AppendElement(i);
 
-                    ushort apartmentIndex = _cachedResultConnectorAssignments[resultIndexInt][i];
+                    ushort apartmentIndex = _cachedResultConnectorAssignments[resultIndex][i];
                     if (apartmentIndex == ushort.MaxValue)
                     {
                         continue;
                     }
 
-                    GH_GridhiveApartment apartment = apartments[(int)apartmentIndex];
+                    GH_GridhiveApartment apartment = apartments[apartmentIndex];
                     Plane anchorPlane = _cachedConnectorMap[i];
 
                     foreach (IGH_GeometricGoo geometry in apartment.AssGeometry)
