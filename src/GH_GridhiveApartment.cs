@@ -18,7 +18,7 @@ namespace Gridhive
         public GH_GridhiveApartment() : this("", 1, 1, new byte[1], new Plane(), new IVec2(), new List<IGH_GeometricGoo>(), new Plane(), new Mesh(), Color.Gray) { }
 
         public GH_GridhiveApartment(string type, ushort sizeX, ushort sizeY, byte[] cellFlags, Plane pivotPlane, IVec2 connectorDirection,
-            List<IGH_GeometricGoo> assGeometry, Plane doorPlane, Mesh cellMesh, Color colour)
+            List<IGH_GeometricGoo> associatedGeometry, Plane doorPlane, Mesh cellMesh, Color colour)
             : base(cellFlags)
         {
             Type = type;
@@ -26,7 +26,7 @@ namespace Gridhive
             SizeY = sizeY;
             PivotPlane = pivotPlane;
             ConnectorDirection = connectorDirection;
-            AssGeometry = assGeometry;
+            AssociatedGeometry = associatedGeometry;
             DoorPlane = doorPlane;
             CellMesh = cellMesh;
             Colour = colour;
@@ -38,7 +38,7 @@ namespace Gridhive
         public byte[] CellFlags => m_value;
         public Plane PivotPlane { get; }
         public IVec2 ConnectorDirection { get; }
-        public List<IGH_GeometricGoo> AssGeometry { get; }
+        public List<IGH_GeometricGoo> AssociatedGeometry { get; }
         public Plane DoorPlane { get; }
         public Mesh CellMesh { get; }
         public Color Colour { get; }
@@ -46,7 +46,7 @@ namespace Gridhive
         public override bool IsValid => CellFlags.Length == SizeX * SizeY;
         public override string TypeName => "Gridhive Apartment";
         public override string TypeDescription => "Welretro Gridhive Apartment.";
-        public override IGH_Goo Duplicate() => new GH_GridhiveApartment(Type, SizeX, SizeY, CellFlags, PivotPlane, ConnectorDirection, AssGeometry, DoorPlane, CellMesh, Colour);
+        public override IGH_Goo Duplicate() => new GH_GridhiveApartment(Type, SizeX, SizeY, CellFlags, PivotPlane, ConnectorDirection, AssociatedGeometry, DoorPlane, CellMesh, Colour);
         public override string ToString() => $"Gridhive Apartment {Type} {SizeX}x{SizeY}";
 
         public override bool Equals(object obj) => obj is GH_GridhiveApartment other && Type == other.Type &&

@@ -525,7 +525,7 @@ namespace Gridhive
                     GH_GridhiveApartment apartment = apartments[apartmentIndex];
                     Plane anchorPlane = _cachedConnectorMap[i];
 
-                    foreach (IGH_GeometricGoo geometry in apartment.AssGeometry)
+                    foreach (IGH_GeometricGoo geometry in apartment.AssociatedGeometry)
                     {
                         IGH_GeometricGoo transformedGeometry = geometry.DuplicateGeometry();
                         transformedGeometry.Transform(Transform.PlaneToPlane(apartment.PivotPlane, anchorPlane));

@@ -512,7 +512,7 @@ namespace Gridhive
 
                     var rotAptOut =
                         new GH_GridhiveApartment(aptType, (UInt16) rotXSize, (UInt16) rotYSize, rotatedFlags,
-                            doorCoordsOnBasePlane, nextDir, outList[outList.Count - 1].AssGeometry, newDoorCoords,
+                            doorCoordsOnBasePlane, nextDir, outList[outList.Count - 1].AssociatedGeometry, newDoorCoords,
                             rotPlaneBasedMesh, apartmentColor);
                     outList.Add(rotAptOut);
                 }
